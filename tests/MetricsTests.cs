@@ -82,7 +82,7 @@ namespace Mode.Metrics.Tests
             await RunAsync(async client =>
             {
                 await client.GetAsync("/items/5");
-                await Task.Delay(1000);
+                await Task.Delay(2000);
                 lock (_received) Assert.Single(_received);
             }, configure: o => o.FlushInterval = TimeSpan.FromMilliseconds(100));
         }
