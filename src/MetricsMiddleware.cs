@@ -62,7 +62,7 @@ namespace Mode.Metrics.AspNetCore
                 // A thrown request may still show a success status because no error response was
                 // written, so it is reported as 500. A status already at 400 or above is kept as
                 // is.
-                _metrics.CompleteRequest(info, (failed && context.Response.StatusCode < 400) ? 500 : context.Response.StatusCode, Stopwatch.GetElapsedTime(started).TotalMilliseconds, context.Response.ContentType, context.Response.ContentLength, _options.ExcludePaths);
+                _metrics.CompleteRequest(info, (failed && context.Response.StatusCode < 400) ? StatusCodes.Status500InternalServerError : context.Response.StatusCode, Stopwatch.GetElapsedTime(started).TotalMilliseconds, context.Response.ContentType, context.Response.ContentLength, _options.ExcludePaths);
             }
         }
     }
